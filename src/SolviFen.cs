@@ -8,7 +8,6 @@
  */
 using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.IO;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
@@ -17,8 +16,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.PowerShell;
 using Microsoft.Win32;
-using System.Security.Principal;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using SolviFen;
