@@ -215,7 +215,7 @@ namespace SolviFen
             // The same blob goes to both places, so the two copies agree after every successful
             // Open.
             byte[] blob = Encode(merged);
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file));
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
             // Writes to a uniquely named temporary file first, then replaces or moves it, so the
             // trial file is never left half-written.
             string temp = file + ".tmp-" + Guid.NewGuid().ToString("N");
@@ -245,7 +245,7 @@ namespace SolviFen
         {
             get
             {
-                return System.IO.Path.Combine(
+                return Path.Combine(
                     Environment.GetFolderPath(
                         Environment.SpecialFolder.LocalApplicationData),
                     "PELNELINKroenje");
@@ -254,7 +254,7 @@ namespace SolviFen
 
         public static string DataDirectory
         {
-            get { return System.IO.Path.Combine(Root, "Data"); }
+            get { return Path.Combine(Root, "Data"); }
         }
 
         /// <summary>
@@ -276,7 +276,7 @@ namespace SolviFen
                     if (!owned)
                         throw new InvalidOperationException(
                             "Демо-податоците се користат од друг процес. Обидете се повторно.");
-                    last = new TrialRepository(System.IO.Path.Combine(Root, "License", "trial.dat"),
+                    last = new TrialRepository(Path.Combine(Root, "License", "trial.dat"),
                         "Software\\PELNELIN\\Kroenje",
                         delegate { return DateTime.UtcNow; }).Open();
                     // A valid licence replaces the trial status; otherwise the trial status comes
@@ -335,7 +335,7 @@ namespace SolviFen
         public static void ImportLicense(string text)
         {
             LicenseCodec.Validate(text, LicenseCore.PublicXml, DeviceCode, DateTime.UtcNow);
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(LicenseCore.FilePath));
+            Directory.CreateDirectory(Path.GetDirectoryName(LicenseCore.FilePath));
             string tmp = LicenseCore.FilePath + ".tmp";
             File.WriteAllText(tmp, text.Trim(), Encoding.UTF8);
             if (File.Exists(LicenseCore.FilePath)) File.Replace(tmp, LicenseCore.FilePath, null);
@@ -513,7 +513,7 @@ namespace SolviFen
         {
             get
             {
-                return System.IO.Path.Combine(Demo.Root,
+                return Path.Combine(Demo.Root,
                     "License", "activation.astlic");
             }
         }
@@ -562,10 +562,10 @@ namespace SolviFen
         internal static TrialStatus Apply(TrialStatus trial)
         {
             Problem = "";
-            if (!System.IO.File.Exists(FilePath)) return trial;
+            if (!File.Exists(FilePath)) return trial;
             try
             {
-                SignedLicense lic = LicenseCodec.Validate(System.IO.File.ReadAllText(FilePath, Encoding.UTF8),
+                SignedLicense lic = LicenseCodec.Validate(File.ReadAllText(FilePath, Encoding.UTF8),
                     PublicXml, DeviceCode, DateTime.UtcNow);
                 return new TrialStatus {
                     StartedUtc = trial.StartedUtc,
@@ -661,7 +661,7 @@ internal static class Program
             // message.
             Demo.AssertActive();
             string exeDir = AppDomain.CurrentDomain.BaseDirectory;
-            string scriptPath = System.IO.Path.Combine(exeDir, "KroenjeIverica.ps1");
+            string scriptPath = Path.Combine(exeDir, "KroenjeIverica.ps1");
             if (!File.Exists(scriptPath))
             {
                 MessageBox.Show("Недостасува KroenjeIverica.ps1 во папката на програмата.", "PELNELIN Кроење", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -678,7 +678,7 @@ internal static class Program
                 using (PowerShell ps = PowerShell.Create())
                 {
                     // Runs the script on this STA main thread so any forms it creates work.
-                    runspace.ApartmentState = System.Threading.ApartmentState.STA;
+                    runspace.ApartmentState = ApartmentState.STA;
                     runspace.ThreadOptions = PSThreadOptions.UseCurrentThread;
                     runspace.Open();
                     ps.Runspace = runspace;
@@ -694,7 +694,7 @@ internal static class Program
                         {
                             message.AppendLine(err.ToString());
                         }
-                        File.WriteAllText(System.IO.Path.Combine(exeDir, "PELNELIN-error.log"), message.ToString(), Encoding.UTF8);
+                        File.WriteAllText(Path.Combine(exeDir, "PELNELIN-error.log"), message.ToString(), Encoding.UTF8);
                         MessageBox.Show(message.ToString(), "PELNELIN Кроење", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                 }
@@ -703,7 +703,7 @@ internal static class Program
         catch (Exception ex)
         {
             // A failure to write the log is ignored so the message box still appears.
-            try { File.WriteAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PELNELIN-error.log"), ex.ToString(), Encoding.UTF8); }
+            try { File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PELNELIN-error.log"), ex.ToString(), Encoding.UTF8); }
             catch { }
             MessageBox.Show(ex.Message, "PELNELIN Кроење", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
